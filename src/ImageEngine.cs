@@ -224,7 +224,7 @@ public static class ImageEngine
 
     // What-you-see-is-what-you-ship: encode first, then decode the exact
     // bytes. The displayed size/bytes include metadata and encoder choices.
-    public static (BitmapSource image, long bytes, int width, int height) Preview(
+    public static (BitmapSource Image, long EncodedBytes, int Width, int Height) Preview(
         string path, ResizeSettings settings, Int32Rect? crop = null)
     {
         string format = FormatFor(path, settings);

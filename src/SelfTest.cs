@@ -197,6 +197,12 @@ internal static class SelfTest
         Require(ImageEngine.Preview(first, settings).Width == 600, "Reset crop");
         var constrained = CropWindow.Constrain(new Rect(10, 20, 500, 400), 1.5);
         Require(Math.Abs((constrained.Width / constrained.Height) - 1.5) < .0001, "Original aspect crop constraint");
+        // The chosen crop is rounded to whole pixels inside the photo, a dot at the far corner still
+        // keeps 1 x 1, and a selection of the whole photo means no crop: ApplyCrop rejects anything
+        // else.
+        Require(CropWindow.ToCrop(new Rect(1100.4, -0.3, 150, 60.6), 1200, 800) == new Int32Rect(1100, 0, 100, 60)
+            && CropWindow.ToCrop(new Rect(1200, 800, 0, 0), 1200, 800) == new Int32Rect(1199, 799, 1, 1)
+            && CropWindow.ToCrop(new Rect(0, 0, 1200, 800), 1200, 800) == null, "Crop rounded inside the photo");
         // x 1100 plus width 200 reaches 1300, past the 1200-pixel edge, so the rectangle must be
         // rejected.
         try { ImageEngine.ApplyCrop(landscape, new Int32Rect(1100, 0, 200, 100)); throw new Exception("Invalid crop accepted"); }
