@@ -107,7 +107,6 @@ public partial class PhotoViewer
     {
         // Double click toggles between fit and actual size at the click point.
         if (e.ClickCount == 2) { if (fitted) SetZoom(1 / DpiScale, e.GetPosition(Viewport)); else Fit(); return; }
-        fitted = false;
         panning = true;
         last = e.GetPosition(Viewport);
         Viewport.CaptureMouse();
@@ -118,6 +117,9 @@ public partial class PhotoViewer
     {
         if (!panning) return;
         var position = e.GetPosition(Viewport);
+        // Only a real drag leaves the fitted view: the first press of a double click must keep it,
+        // and capturing the mouse raises a move without motion.
+        if (position != last) fitted = false;
         var matrix = transform.Matrix;
         matrix.OffsetX += position.X - last.X;
         matrix.OffsetY += position.Y - last.Y;

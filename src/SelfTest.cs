@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -257,6 +258,18 @@ internal static class SelfTest
         Require(Math.Abs(viewer.Scale - previousScale * 1.2) < .00001, "Zoom in");
         viewer.SetZoom(previousScale, center);
         Require(Math.Abs(viewer.Scale - previousScale) < .00001, "Zoom out");
+        // A double click on the fitted view goes to actual size; its first press must not count as
+        // a pan that leaves the fitted view. ClickCount has no public setter.
+        viewer.Fit();
+        var viewport = (UIElement)viewer.FindName("Viewport")!;
+        foreach (var clicks in new[] { 1, 2 })
+        {
+            var press = new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left) { RoutedEvent = UIElement.MouseLeftButtonDownEvent };
+            typeof(MouseButtonEventArgs).GetProperty(nameof(MouseButtonEventArgs.ClickCount))!.SetValue(press, clicks);
+            viewport.RaiseEvent(press);
+            viewport.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left) { RoutedEvent = UIElement.MouseLeftButtonUpEvent });
+        }
+        Require(Math.Abs(viewer.Scale * VisualTreeHelper.GetDpi(viewer).DpiScaleX - 1) < .00001, "Double click shows actual size");
         (viewer.FindName("OriginalChoice") as RadioButton)!.IsChecked = true;
         Require(((Image)viewer.FindName("Picture")!).Source == landscape, "Fullscreen original/result switch");
         viewer.UpdateLayout();
