@@ -281,7 +281,7 @@ public partial class MainWindow : Window
         {
             var bitmaps = await StaTask.Run(() =>
                 (original: ImageEngine.Load(photo.Path),
-                 result: ImageEngine.Preview(photo.Path, settings, photo.Crop).Item1));
+                 result: ImageEngine.Preview(photo.Path, settings, photo.Crop).Image));
             new PhotoViewer(photo.Name, bitmaps.original, bitmaps.result, showResult) { Owner = this }.ShowDialog();
             StatusLabel.Text = "Колесо — масштаб · 100% — проверка деталей и муара";
         }
@@ -319,15 +319,15 @@ public partial class MainWindow : Window
             {
                 if (!original) return ImageEngine.Preview(photo.Path, settings, photo.Crop);
                 var bitmap = ImageEngine.Load(photo.Path);
-                return (bitmap, new FileInfo(photo.Path).Length, bitmap.PixelWidth, bitmap.PixelHeight);
+                return (Image: bitmap, EncodedBytes: new FileInfo(photo.Path).Length, Width: bitmap.PixelWidth, Height: bitmap.PixelHeight);
             });
             // A later request or window closing changed the counter during the await, so this
             // result is stale and is dropped.
             if (version != previewVersion) return;
-            PreviewImage.Source = data.Item1;
+            PreviewImage.Source = data.Image;
             EmptyPreview.Visibility = Visibility.Collapsed;
             PreviewName.Text = photo.Name;
-            PreviewInfo.Text = $"{data.Item3:N0} × {data.Item4:N0} px · {FormatBytes(data.Item2)}";
+            PreviewInfo.Text = $"{data.Width:N0} × {data.Height:N0} px · {FormatBytes(data.EncodedBytes)}";
             // Output size is computed from the crop rectangle when one is set, otherwise from the
             // full original.
             var sourceWidth = photo.Crop?.Width ?? photo.Width;
