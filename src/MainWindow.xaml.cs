@@ -36,10 +36,7 @@ public partial class MainWindow : Window
 
     internal ResizeSettings? Settings()
     {
-        var couldParse = int.TryParse(SizeInput.Text, out var requested);
-        var valid = couldParse && requested is >= 1 and <= 30000;
-
-        if (!valid) return null;
+        if (!int.TryParse(SizeInput.Text, out var requested) || requested is < 1 or > 30000) return null;
         return new ResizeSettings(
             WidthMode.IsChecked == true, requested, NoUpscale.IsChecked == true,
             JpegFormat.IsChecked == true ? "jpeg" : PngFormat.IsChecked == true ? "png" : "original",
@@ -396,7 +393,7 @@ public partial class MainWindow : Window
         StatusLabel.Text = "Останавливаем обработку…";
     }
 
-    private void WindowClosing(object sender, System.ComponentModel.CancelEventArgs e)
+    private void WindowClosing(object sender, CancelEventArgs e)
     {
         // Closing is refused while work runs; any export is asked to stop, and the user must close
         // again once it ends.

@@ -46,7 +46,7 @@ public partial class PhotoViewer
         if (fitted || previous is null) Fit();
         else
         {
-            var centre = new Point(Viewport.ActualWidth / 2, Viewport.ActualHeight / 2);
+            var centre = Centre;
             // Keep the same image fraction under the viewport centre across the switch, so a 2000
             // px original at 0.5 scale centred on x 500 maps a 1000 px result to x 250.
             var fractionX = (centre.X - oldTransform.OffsetX) / oldTransform.M11 / previous.PixelWidth;
