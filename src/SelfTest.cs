@@ -127,7 +127,7 @@ internal static class SelfTest
         fine.Freeze();
         var averaged = ImageFilters.AreaDownsample(fine, 48, 48);
         var averagePixels = new byte[48 * 48 * 4];
-        averaged.CopyPixels(averagePixels, 192, 0);
+        averaged.CopyPixels(averagePixels, 48 * 4, 0);
         // Each 48x48 output pixel covers a 4x4 block holding eight 0s and eight 255s, so an area
         // average gives 2040 / 16 = 127.5, expected here to round to 128.
         Require(Enumerable.Range(0, 48 * 48).All(i => averagePixels[i * 4] == 128),
@@ -232,14 +232,14 @@ internal static class SelfTest
             File.Copy(first, extra);
             await window.Import([extra]);
         }
-        var options = window.FindName("SizeInput") as System.Windows.Controls.TextBox;
-        options!.Text = "600";
+        var sizeInput = (TextBox)window.FindName("SizeInput");
+        sizeInput.Text = "600";
         await window.RefreshPreview();
         window.UpdateLayout();
         Capture(window, Path.Combine(folder, "interface.png"));
 
-        var settingsScroll = window.FindName("SettingsScroll") as System.Windows.Controls.ScrollViewer;
-        settingsScroll!.ScrollToBottom();
+        var settingsScroll = (ScrollViewer)window.FindName("SettingsScroll");
+        settingsScroll.ScrollToBottom();
         await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
         // A positive offset after ScrollToBottom shows the settings panel really overflows and
         // scrolls at this window size.
