@@ -38,47 +38,47 @@ static class ImageFilters
         byte[] src = Pixels(source), dst = new byte[checked(w * h * 4)];
         var xScale = (double)iw / w;
         var yScale = (double)ih / h;
-        // tile holds one source row already reduced horizontally to w pixels. rowY records which
-        // row that is, so when neighbouring output rows share a boundary source row, it is not
-        // reduced twice.
-        var tile = new double[w * 4];
+        // reducedRow holds one source row already reduced horizontally to w pixels. rowY records
+        // which row that is, so when neighbouring output rows share a boundary source row, it is
+        // not reduced twice.
+        var reducedRow = new double[w * 4];
         var accumulator = new double[w * 4];
         int rowY = -1;
         for (int y = 0; y < h; y++)
         {
             Array.Clear(accumulator);
             double top = y * yScale, bottom = (y + 1) * yScale;
-            for (int refY = (int)top; refY < Math.Min(ih, (int)Math.Ceiling(bottom)); refY++)
+            for (int sourceY = (int)top; sourceY < Math.Min(ih, (int)Math.Ceiling(bottom)); sourceY++)
             {
-                if (rowY != refY)
+                if (rowY != sourceY)
                 {
-                    Array.Clear(tile);
+                    Array.Clear(reducedRow);
                     for (int x = 0; x < w; x++)
                     {
                         double left = x * xScale, right = (x + 1) * xScale;
-                        for (int refX = (int)left; refX < Math.Min(iw, (int)Math.Ceiling(right)); refX++)
+                        for (int sourceX = (int)left; sourceX < Math.Min(iw, (int)Math.Ceiling(right)); sourceX++)
                         {
                             // This is the overlap of the source pixel with the destination span.
                             // With iw=10 and w=4, xScale is 2.5. Destination x=1 covers 2.5 to 5,
                             // so it takes weights 0.5, 1 and 1, each divided by 2.5, which sum to
                             // 1.
-                            double area = Math.Min(right, refX + 1) - Math.Max(left, refX);
-                            int i = (refY * iw + refX) * 4;
+                            double area = Math.Min(right, sourceX + 1) - Math.Max(left, sourceX);
+                            int i = (sourceY * iw + sourceX) * 4;
                             for (int channel = 0; channel < 4; channel++)
                             {
-                                tile[x * 4 + channel] += src[i + channel] * area / xScale;
+                                reducedRow[x * 4 + channel] += src[i + channel] * area / xScale;
                             }
                         }
                     }
-                    rowY = refY;
+                    rowY = sourceY;
                 }
 
                 // The vertical weights are normalised the same way, so every output pixel is a
                 // weighted average whose weights total 1.
-                double verticalArea = (Math.Min(bottom, refY + 1) - Math.Max(top, refY)) / yScale;
+                double verticalArea = (Math.Min(bottom, sourceY + 1) - Math.Max(top, sourceY)) / yScale;
                 for (int i = 0; i < accumulator.Length; i++)
                 {
-                    accumulator[i] += tile[i] * verticalArea;
+                    accumulator[i] += reducedRow[i] * verticalArea;
                 }
             }
             for (int i = 0; i < accumulator.Length; i++)
@@ -120,8 +120,8 @@ static class ImageFilters
                     {
                         // Edge pixels are repeated rather than zero-padded, so borders do not
                         // darken.
-                        int z = Math.Clamp(x + offset, 0, width - 1);
-                        value += original[(y * width + z) * 4 + k] * kernel[offset + radius];
+                        int neighbour = Math.Clamp(x + offset, 0, width - 1);
+                        value += original[(y * width + neighbour) * 4 + k] * kernel[offset + radius];
                     }
                     // The horizontal pass is rounded to bytes before the vertical pass. This adds
                     // at most half a level of error per pass.
@@ -138,8 +138,8 @@ static class ImageFilters
                     double value = 0;
                     for (int offset = -radius; offset <= radius; offset++)
                     {
-                        int z = Math.Clamp(y + offset, 0, height - 1);
-                        value += horizontal[(z * width + x) * 4 + k] * kernel[offset + radius];
+                        int neighbour = Math.Clamp(y + offset, 0, height - 1);
+                        value += horizontal[(neighbour * width + x) * 4 + k] * kernel[offset + radius];
                     }
                     filtered[(y * width + x) * 4 + k] = (byte)Math.Clamp(Math.Round(value), 0, 255);
                 }
